@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
 using DeviceCommunication.Firmware;
-using Datagram;
+using static DumaThermAccess.Datagram;
 using Common;
 
 namespace DumaThermAccess
