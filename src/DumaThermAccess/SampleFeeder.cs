@@ -445,14 +445,13 @@ namespace DumaThermAccess
         {
             if (!RetainerIdValid(retainerId) || _rackConfigurations == null)  return;
             if (_rackConfigurations[retainerId] == null)  _rackConfigurations[retainerId] = new RackConfiguration();
-            // Rounds by adding 0.5 before the cast to short. The cast truncates toward zero, so
-            // -14.5 mm gives -129.05 + 0.5 = -128.55, stored as -128.
-            _rackConfigurations[retainerId].PositionStartX_Series   = (short)(posXseries  * EncoderSteps_mm + 0.5);
-            _rackConfigurations[retainerId].PositionStartY_Series   = (short)(posYseries  * EncoderSteps_mm + 0.5);
-            _rackConfigurations[retainerId].PositionStartX_Special  = (short)(posXspecial * EncoderSteps_mm + 0.5);
-            _rackConfigurations[retainerId].PositionStartY_Special  = (short)(posYspecial * EncoderSteps_mm + 0.5);
-            _rackConfigurations[retainerId].DistanceOfBoresX        = (short)(distBoresX  * EncoderSteps_mm + 0.5);
-            _rackConfigurations[retainerId].DistanceOfBoresY        = (short)(distBoresY  * EncoderSteps_mm + 0.5);
+            // Rounds to the nearest step for both signs: -14.5 mm gives -129.05, stored as -129.
+            _rackConfigurations[retainerId].PositionStartX_Series   = (short)Math.Floor(posXseries  * EncoderSteps_mm + 0.5);
+            _rackConfigurations[retainerId].PositionStartY_Series   = (short)Math.Floor(posYseries  * EncoderSteps_mm + 0.5);
+            _rackConfigurations[retainerId].PositionStartX_Special  = (short)Math.Floor(posXspecial * EncoderSteps_mm + 0.5);
+            _rackConfigurations[retainerId].PositionStartY_Special  = (short)Math.Floor(posYspecial * EncoderSteps_mm + 0.5);
+            _rackConfigurations[retainerId].DistanceOfBoresX        = (short)Math.Floor(distBoresX  * EncoderSteps_mm + 0.5);
+            _rackConfigurations[retainerId].DistanceOfBoresY        = (short)Math.Floor(distBoresY  * EncoderSteps_mm + 0.5);
         }
         private void InitSampleCapacity(byte retainerId)
         {
@@ -987,7 +986,7 @@ namespace DumaThermAccess
                         if (moveStatus)
                         {
                             // Error codes 6 (lid open) and 5 (no retainer) are kept in step with
-                            // the status bits only while the device is not operational.
+                            // the status bits; once operational, both are dropped below.
                             if(_deviceCurrentStatusDatagram.LidClosed == 0) ErrorInfo.AddTo(_errorStates, 6, 0); 
                                                                        else ErrorInfo.RemoveFrom(_errorStates, 6, 0); 
                             if(_deviceCurrentStatusDatagram.RetainerPresent == 0) ErrorInfo.AddTo(_errorStates, 5, 0);
@@ -998,8 +997,10 @@ namespace DumaThermAccess
                         else 
                         if (_errorStates.Count > 0)
                         {
-                            _errorStates.Clear();
-                            _errorVerbs.Clear();
+                            // The board's own errors stay until the next command clears them.
+                            ErrorInfo.RemoveFrom(_errorStates, 6, 0);
+                            ErrorInfo.RemoveFrom(_errorStates, 5, 0);
+                            ErrorInfo.MakeVerbsFrom(_errorVerbs, _errorStates);
                             _errorStateChanged = true;
                         }
                         DevMotorPosX    = _deviceCurrentStatusDatagram.PosMotorX;

@@ -118,6 +118,22 @@ namespace DumaThermAccess.Tests
         }
 
         [Fact]
+        public void MoveErrorsStayUntilTheNextMove()
+        {
+            StartSession(SimulMode.Plain);
+            DetectRack();
+            Call("DTSF_SetSimulationMode", SimulMode.Plain | SimulMode.MovingFault);
+            Call("DTSF_Move", MovementCommand.FirstSample);
+            Assert.True(Polling.Until(() => State() == DeviceState.Error && Number("DTSF_QueryErrors") == 0x30));
+            Timing furtherStatusCycles = new Timing(3000);
+            while (!furtherStatusCycles.TimeExpired) Assert.Equal(0x30, Number("DTSF_QueryErrors"));
+            Call("DTSF_SetSimulationMode", SimulMode.Plain);
+            Assert.NotEqual(DeviceState.CommandInvalid, Call("DTSF_Move", MovementCommand.LoadSamples));
+            Assert.Equal(0, Number("DTSF_QueryErrors"));
+            Polling.ThroughMove(State);
+        }
+
+        [Fact]
         public void CapacitiesAreTheDetectedRacks()
         {
             StartSession(SimulMode.Plain);

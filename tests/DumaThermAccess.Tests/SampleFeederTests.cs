@@ -32,6 +32,13 @@ namespace DumaThermAccess.Tests
                 Assert.Equal("Special C", feeder.CurrentSampleIndicator);
                 MoveAndWait(feeder, MovementCommand.TakePhoto);
                 Assert.Equal("(Neutral Zone)", feeder.CurrentSampleIndicator);
+                feeder.SimulationMode = SimulMode.Plain | SimulMode.MovingFault;
+                feeder.Move(MovementCommand.NextSample);
+                Assert.True(Polling.Until(() => feeder.QueryState() == DeviceState.Error));
+                lock (feeder.GuardProperties)
+                {
+                    Assert.Equal(new[] { "X not moving", "Y not moving" }, feeder.Errors);
+                }
             }
             finally
             {

@@ -162,9 +162,8 @@ namespace DeviceCommunication.Firmware
         }
         private void SendReceiveConfirmation(DataFrame.CommunicationError error, string errorMsg)
         {
-            // The confirmation always carries transaction number 0 rather than the received
-            // frame's number.
-            byte[] confirmationBuffer = _receiveDataFrame.EncodeConfirmation(error, 0);
+            // The confirmation names the received frame by its transaction number.
+            byte[] confirmationBuffer = _receiveDataFrame.EncodeConfirmation(error, _frameBuffer.TransactionNumber);
             try
             {
                 _serialPort.Write(confirmationBuffer, 0, confirmationBuffer.Length);
