@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Common;
 using DeviceCommunication;
@@ -9,6 +12,40 @@ namespace DumaThermAccess.Tests
 {
     public class DeviceCommunicationTests
     {
+        [DllImport("libc")] private static extern int posix_openpt(int flags);
+        [DllImport("libc")] private static extern int grantpt(int fd);
+        [DllImport("libc")] private static extern int unlockpt(int fd);
+        [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc")] private static extern int close(int fd);
+
+        [Fact]
+        public void TransmitterHandsOnEachFrameReadFromItsPortAnEmptyOneToo()
+        {
+            // The board's side is the master of a pseudo terminal; the transmitter opens its slave.
+            int board = posix_openpt(0x102);
+            Assert.True(board >= 0 && grantpt(board) == 0 && unlockpt(board) == 0);
+            Transmitter transmitter = new Transmitter("Test", Marshal.PtrToStringAnsi(ptsname(board)), payload => { }, false);
+            List<byte[]> payloads = new List<byte[]>();
+            try
+            {
+                Assert.True(transmitter.OpenPort());
+                transmitter.PayloadReceived += payload => { lock (payloads) payloads.Add(payload); };
+                transmitter.ReadyForCallback = true;
+                DataFrame frame = new DataFrame();
+                byte[] frames = Basics.CombinedByteArray(frame.EncodeData(new byte[0], DataFrame.ConfirmationType.None),
+                                                         frame.EncodeData(new byte[] { 0x20, 1, 2 }, DataFrame.ConfirmationType.None));
+                write(board, frames, (IntPtr)frames.Length);
+                Assert.True(Polling.Until(() => { lock (payloads) return payloads.Count == 2; }));
+                Assert.Equal(new[] { new byte[0], new byte[] { 0x20, 1, 2 } }, payloads);
+            }
+            finally
+            {
+                transmitter.ClosePort();
+                close(board);
+            }
+        }
+
         [Fact]
         public void NoFeederIsFoundWithoutTheRegistryAndAMissingPortSendsNothing()
         {

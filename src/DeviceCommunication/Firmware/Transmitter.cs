@@ -188,7 +188,7 @@ namespace DeviceCommunication.Firmware
             try
             {
                 localBuffer = new byte[_serialPort.BytesToRead];
-                _serialPort.Read(localBuffer, 0, localBuffer.Length);
+                Array.Resize(ref localBuffer, _serialPort.Read(localBuffer, 0, localBuffer.Length));
                 if (localBuffer != null)
                 {
                     for (bufferIndex = 0; bufferIndex < localBuffer.Length; bufferIndex++)
@@ -247,10 +247,9 @@ namespace DeviceCommunication.Firmware
                             case ReceiveStatus.RecordLength:
                                 _receiveChecksum = _crc16.UpdateChecksum(_receiveChecksum, localBuffer, bufferIndex, 1);
                                 _frameBuffer.Length = localBuffer[bufferIndex];
-                                // A zero length gives an empty payload, but the data state still
-                                // consumes one byte before moving to ETX.
+                                // A zero length gives an empty payload and goes straight to ETX.
                                 _frameBuffer.Payload = new byte[_frameBuffer.Length];
-                                _receiveStatus += 1;
+                                _receiveStatus = (_frameBuffer.Length > 0) ? ReceiveStatus.RecordData : ReceiveStatus.RecordEtx;
                                 _receiveCounter = 0;
                                 break;
                             case ReceiveStatus.RecordData:
@@ -388,6 +387,10 @@ namespace DeviceCommunication.Firmware
                 FileStream errFileStream = new FileStream("ErrorBuffer" + SystemDateTime.StandardNowTimeStamp + ".bin", FileMode.Create);
                 errFileStream.Write(localBuffer, 0, localBuffer.Length);
                 errFileStream.Close();
+            }
+            catch (InvalidOperationException)
+            {
+                // ClosePort closed the port or the log during this read; the rest of it is dropped.
             }
         }
         /// <summary>
