@@ -17,8 +17,8 @@ namespace Common
         /// <param name="delayMillSecs">max. wait time in msecs</param>
         public Timing(int delayMillSecs)
         {
-            // Environment.TickCount wraps after about 24.9 days; an end tick past int.MaxValue
-            // turns negative, and the expiry check then passes at once.
+            // Environment.TickCount wraps after about 24.9 days; the end tick may wrap with it,
+            // so the expiry check compares the difference.
             _startTick = Environment.TickCount;
             _endTick = _startTick + delayMillSecs;
         }
@@ -28,7 +28,7 @@ namespace Common
         /// </summary>
         public bool TimeExpired
         {
-            get { return Environment.TickCount >= _endTick; }
+            get { return Environment.TickCount - _endTick >= 0; }
         }
 
         /// <summary>

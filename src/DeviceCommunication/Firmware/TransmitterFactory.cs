@@ -47,6 +47,7 @@ namespace DeviceCommunication.Firmware
                     deviceStr = "USBSER";
                     if (string.IsNullOrEmpty(deviceStr) || USBDeviceKey == null) continue;
                     portNameStr = (string)USBDeviceKey.GetValue("PortName");
+                    USBDeviceKey.Close();
                     if (portNameStr != null && deviceStr.Contains("USBSER"))
                     {
                         _transmitter = new Transmitter("PortTest" + requiredControlBoard.ToString(), portNameStr, this.ReceiveStatus, false);
@@ -76,6 +77,7 @@ namespace DeviceCommunication.Firmware
                         }
                     }
                 }
+                USBMainKey.Close();
             }
             catch (Exception exc)
             {
