@@ -170,9 +170,8 @@ namespace DumaThermAccess
             {
                 lock (GuardProperties)
                 {
-                    // Returns the live list rather than a copy; the lock only covers taking the
-                    // reference, not later enumeration.
-                    return _errorVerbs;
+                    // A copy, so a device message arriving later cannot change it during enumeration.
+                    return _errorVerbs.ToArray();
                 }
             }
         }
@@ -194,7 +193,6 @@ namespace DumaThermAccess
         }
         public DeviceState Initialize()
         {
-            DeviceStatus = DeviceState.Unknown;
             // shut down a session that has been started before
             if (_accessThread != null && _operationParameters != null)
             {
@@ -233,10 +231,12 @@ namespace DumaThermAccess
                     _transmitter = null;
                 }
             }
+            DeviceStatus = DeviceState.Unknown;
             ResetWhenSampleSetLoaded(0);
             // The restart position is static, so it survives new instances. It is restored here
-            // after ResetWhenSampleSetLoaded has cleared the per-instance counters.
+            // once, after ResetWhenSampleSetLoaded has cleared the per-instance counters.
             if (_seriesSampleCatchupAfterRestart != 0) _seriesSampleForRestart = _seriesSampleCatchupAfterRestart;
+            _seriesSampleCatchupAfterRestart = 0;
             _deviceCurrentStatusDatagram.Invalidate();
             SetSimulationParameters(SimulationMode);
             EnableStatusSimulation();
@@ -500,6 +500,8 @@ namespace DumaThermAccess
         /// </summary>
         private void ResetWhenSampleSetLoaded(byte retainerId)
         {
+            // The first rack detected after Initialize keeps the restart position restored there.
+            if (_sampleRetainerId != 0) _seriesSampleForRestart = 0;
             _sampleRetainerId = retainerId;
             // Goes through the property setters: 0 is always within capacity, so both stay 0
             // rather than null.
@@ -507,7 +509,6 @@ namespace DumaThermAccess
             SpecialSample = 0;
             CurrentZone = SampleZone.Inactive;
             _seriesSampleRegular = 0;
-            _seriesSampleForRestart = 0;
             _seriesSampleDirectAccess = 0;
             _seriesProcessingHalted = false;
             // do not reset '_seriesSampleCatchupAfterRestart', for this must be carried over interface instancing
@@ -547,9 +548,9 @@ namespace DumaThermAccess
                     _seriesSampleRegular++;
                 }
             }
-            // The restart position always tracks the counter afterwards, so it can be carried over
-            // to the next session if the move fails.
-            _seriesSampleForRestart = _seriesSampleRegular;
+            // The restart position tracks the counter after a series move, so it can be carried
+            // over to the next session if the move fails.
+            if (command == MovementCommand.FirstSample || command == MovementCommand.NextSample) _seriesSampleForRestart = _seriesSampleRegular;
         }
         /// <summary>
         /// Rejects moves the current rack and counters cannot carry out. Every check runs, and any
@@ -589,7 +590,7 @@ namespace DumaThermAccess
                     // Null here means an out-of-range direct entry was rejected by the setter.
                     if(!_seriesSampleDirectAccess.HasValue) isValid = false;
                     else
-                    if(_seriesSampleRegular >= SampleCapacitySeries && _seriesSampleDirectAccess.Value == 0 && _seriesSampleForRestart == 0) isValid = false;
+                    if(_seriesSampleRegular >= SampleCapacitySeries && _seriesSampleDirectAccess.Value == 0 && _seriesSampleForRestart == _seriesSampleRegular) isValid = false;
                 }
             }
             // a special sample must have been selected
@@ -794,9 +795,9 @@ namespace DumaThermAccess
                     try
                     {
                         // Stop jumps the line even while moving. Other commands wait until the
-                        // device reports that it is not moving.
+                        // device reports that it is not moving and the last move has ended.
                         if (oparams.PendingMoves.Contains(MovementCommand.Stop) ||
-                            (!oparams.Moving && oparams.PendingMoves.Count > 0))
+                            (!oparams.Moving && !MovingToTarget && oparams.PendingMoves.Count > 0))
                         {
                             // Dequeue takes the oldest command, so after Stop flushes the queue,
                             // Stop itself is the only entry left.
@@ -1068,8 +1069,13 @@ namespace DumaThermAccess
             }
             catch (Exception)
             {
-                // This assignment happens outside the GuardProperties lock.
+                // This assignment happens outside the GuardProperties lock; the access thread's
+                // error flag below keeps it set on the next pass.
                 DeviceError = true;
+                lock (_operationParameters)
+                {
+                    _operationParameters.Error = true;
+                }
             }
         }
         private bool IsDeviceOperational(Status status)

@@ -163,12 +163,31 @@ namespace DumaThermAccess.Tests
         {
             StartSession(SimulMode.Plain);
             DetectRack();
-            Call("DTSF_SetNextSampleNumber", (ushort)5);
-            Assert.Equal(5, Number("DTSF_GetNextSampleNumber"));
+            Call("DTSF_SetNextSampleNumber", (ushort)64);
+            Assert.Equal(64, Number("DTSF_GetNextSampleNumber"));
             MoveAndWait(MovementCommand.NextSample);
-            AssertPosition(SampleZone.Series, 5);
+            AssertPosition(SampleZone.Series, 64);
+            Call("DTSF_SetNextSampleNumber", (ushort)0);
+            Assert.Equal(DeviceState.CommandInvalid, Call("DTSF_Move", MovementCommand.NextSample));
             Call("DTSF_SetNextSampleNumber", (ushort)65);
             Assert.Equal(DeviceState.CommandInvalid, Call("DTSF_Move", MovementCommand.NextSample));
+        }
+
+        [Fact]
+        public void AMoveQueuedBehindAFailingOneIsSentAndTheNextSessionResumesThere()
+        {
+            StartSession(SimulMode.Plain);
+            DetectRack();
+            MoveAndWait(MovementCommand.FirstSample);
+            Call("DTSF_SetSimulationMode", SimulMode.Plain | SimulMode.MovingFault);
+            Call("DTSF_Move", MovementCommand.NextSample);
+            Call("DTSF_Move", MovementCommand.NextSample);
+            // Sending the queued move clears the position reached, while the failed move's error stands.
+            Assert.True(Polling.Until(() => State() == DeviceState.Error && Number("DTSF_GetCurrentSampleNumber") == 0));
+            StartSession(SimulMode.Plain);
+            DetectRack();
+            MoveAndWait(MovementCommand.FirstSample);
+            AssertPosition(SampleZone.Series, 3);
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace DumaThermAccess.Tests
         }
 
         /// <summary>
-        /// Waits until a move just queued has run and ended, so the next move is not dropped.
+        /// Waits until a move just queued has run and ended, so where it went can be read.
         /// </summary>
         internal static void ThroughMove(Func<DeviceState> queryState)
         {
