@@ -68,8 +68,8 @@ namespace DumaThermAccess
         }
         private SimulationParameters _simulationParameters = null;
         private System.Timers.Timer _statusGenerator = null;
-        private static int _moveStatusCountdown = 3;    // counts from MoveStatusCountPreset down to zero, before last move status can be assumed 
-        private static int _ceaseStatusCountdown = 7;   // counts from CeaseStatusCountPreset down to zero, which will simulate device timeout
+        private static int _moveStatusCountdown = MoveStatusCountPreset;  // counts from MoveStatusCountPreset down to zero, before last move status can be assumed 
+        private static int _ceaseStatusCountdown = CeaseStatusCountPreset;  // counts from CeaseStatusCountPreset down to zero, which will simulate device timeout
         // sample feeder interface state variables of type 'bool'
         // - made available as property in the respective subsection
         // additional guarded status variables that are loaded directly from the received device message
@@ -700,40 +700,33 @@ namespace DumaThermAccess
             // Rebuilt from scratch on each change. Both "no rack" and "unknown rack" set the same
             // bit, 0x1000.
             _errorFlags = 0;  // clear error status initially
-            const ushort err031 = 0x1000;
-            const ushort err032 = 0x2000;
-            const ushort err033 = 0x0010;
-            const ushort err034 = 0x0020;
-            const ushort err035 = 0x0040;
-            const ushort err036 = 0x0080;
-            const ushort err037 = 0x0002;
             foreach (ErrorInfo error in _errorStates)
             {
                 switch ((DUMA_FEHLER_ENUM)error.Code)
                 {
                     case DUMA_FEHLER_ENUM.ERROR_MOVE_TOP:
-                        _errorFlags = (ushort)(_errorFlags | err033);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.MoveX);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_MOVE_BOT:
-                        _errorFlags = (ushort)(_errorFlags | err034);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.MoveY);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_MOTOR_TOP:
-                        _errorFlags = (ushort)(_errorFlags | err035);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.MotorX);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_MOTOR_BOT:
-                        _errorFlags = (ushort)(_errorFlags | err036);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.MotorY);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_NO_RACK:
-                        _errorFlags = (ushort)(_errorFlags | err031);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.NoRackPresent);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_COVER_PLATE:
-                        _errorFlags = (ushort)(_errorFlags | err032);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.LidOpen);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_COM_PARAMETER:
-                        _errorFlags = (ushort)(_errorFlags | err037);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.Communication);
                         break;
                     case DUMA_FEHLER_ENUM.ERROR_UNKNOWN_RACK:
-                        _errorFlags = (ushort)(_errorFlags | err031);
+                        _errorFlags = (ushort)(_errorFlags | (int)ErrorFlags.NoRackPresent);
                         break;
                 }
             }
@@ -988,10 +981,10 @@ namespace DumaThermAccess
                         {
                             // Error codes 6 (lid open) and 5 (no retainer) are kept in step with
                             // the status bits; once operational, both are dropped below.
-                            if(_deviceCurrentStatusDatagram.LidClosed == 0) ErrorInfo.AddTo(_errorStates, 6, 0); 
-                                                                       else ErrorInfo.RemoveFrom(_errorStates, 6, 0); 
-                            if(_deviceCurrentStatusDatagram.RetainerPresent == 0) ErrorInfo.AddTo(_errorStates, 5, 0);
-                                                                             else ErrorInfo.RemoveFrom(_errorStates, 5, 0);
+                            if(_deviceCurrentStatusDatagram.LidClosed == 0) ErrorInfo.AddTo(_errorStates, (int)DUMA_FEHLER_ENUM.ERROR_COVER_PLATE, 0); 
+                                                                       else ErrorInfo.RemoveFrom(_errorStates, (int)DUMA_FEHLER_ENUM.ERROR_COVER_PLATE, 0); 
+                            if(_deviceCurrentStatusDatagram.RetainerPresent == 0) ErrorInfo.AddTo(_errorStates, (int)DUMA_FEHLER_ENUM.ERROR_NO_RACK, 0);
+                                                                             else ErrorInfo.RemoveFrom(_errorStates, (int)DUMA_FEHLER_ENUM.ERROR_NO_RACK, 0);
                             ErrorInfo.MakeVerbsFrom(_errorVerbs, _errorStates);
                             _errorStateChanged = true;
                         }
@@ -999,8 +992,8 @@ namespace DumaThermAccess
                         if (_errorStates.Count > 0)
                         {
                             // The board's own errors stay until the next command clears them.
-                            ErrorInfo.RemoveFrom(_errorStates, 6, 0);
-                            ErrorInfo.RemoveFrom(_errorStates, 5, 0);
+                            ErrorInfo.RemoveFrom(_errorStates, (int)DUMA_FEHLER_ENUM.ERROR_COVER_PLATE, 0);
+                            ErrorInfo.RemoveFrom(_errorStates, (int)DUMA_FEHLER_ENUM.ERROR_NO_RACK, 0);
                             ErrorInfo.MakeVerbsFrom(_errorVerbs, _errorStates);
                             _errorStateChanged = true;
                         }
@@ -1060,7 +1053,7 @@ namespace DumaThermAccess
             byte[] cmdPayload = new byte[2];
             // 0x21 marks an outgoing command. The second byte is the board command, followed by
             // any argument bytes.
-            cmdPayload[0] = 0x21;                // constant payload command indicator
+            cmdPayload[0] = (byte)CMDTYPES_ENUM.DUMAFEEDER_COMMAND;  // constant payload command indicator
             cmdPayload[1] = (byte)command;       // dumafeeder-board-microcontroller command identifier
             // potential argument is concatenad. arguments may be several bytes long, depending on the command implicitely
             try
@@ -1152,7 +1145,7 @@ namespace DumaThermAccess
            // simulate messages as if they had already been received by the primary low-level communication interface
            byte[] datagram = new byte[25];  // watch out! see device communication protocol "ReportStatus"
            // 0x20 has type nibble 0, the status message. Status fields are read from offset 2.
-           datagram[0] = 0x20;  // sample feeder status message
+           datagram[0] = (byte)CMDTYPES_ENUM.DUMAFEEDER_STATUS;  // sample feeder status message
            datagram[1] = 26;  // feeder dma-controller's the payload fixed byte length - independently from the firmware version used
            datagram[14] = 1;  // 1: closed lid, 0: open lid (error report)
            byte retainerId;
@@ -1242,7 +1235,7 @@ namespace DumaThermAccess
         {
            // simulate messages as if they had already been received by the primary low-level communication interface
            byte[] datagram = new byte[10];
-           datagram[0] = 0x22;        // sample feeder query answer
+           datagram[0] = (byte)CMDTYPES_ENUM.DUMAFEEDER_QUERY;  // sample feeder query answer
            datagram[1] = (byte)'G';   // get sample number
            byte sampleNumber = 0;
            lock (_operationParameters)
@@ -1261,7 +1254,7 @@ namespace DumaThermAccess
         {
            // simulate messages as if they had already been received by the primary low-level communication interface
            byte[] datagram = new byte[2 * 7];
-           datagram[0] = 0x23;        // sample feeder error report
+           datagram[0] = (byte)CMDTYPES_ENUM.DUMAFEEDER_ERROR;  // sample feeder error report
            datagram[1] = (byte)'K';   // error report
            byte numErrs = 0;
            // Error pairs start at index 3 after the count at index 2. Two move errors fill bytes 3
@@ -1295,7 +1288,7 @@ namespace DumaThermAccess
         {
            // simulate messages as if they had already been received by the primary low-level communication interface
            byte[] datagram = new byte[2 * 7];
-           datagram[0] = 0x23;        // sample feeder error report
+           datagram[0] = (byte)CMDTYPES_ENUM.DUMAFEEDER_ERROR;  // sample feeder error report
            datagram[1] = (byte)'K';   // error report
            datagram[2] = 5;
            datagram[3] = (byte)DUMA_FEHLER_ENUM.ERROR_COVER_PLATE;
@@ -1306,7 +1299,7 @@ namespace DumaThermAccess
         {
            // simulate messages as if they had already been received by the primary low-level communication interface
            byte[] datagram = new byte[2 * 7];
-           datagram[0] = 0x23;        // sample feeder error report
+           datagram[0] = (byte)CMDTYPES_ENUM.DUMAFEEDER_ERROR;  // sample feeder error report
            datagram[1] = (byte)'K';   // error report
            datagram[2] = 5;
            datagram[3] = (byte)DUMA_FEHLER_ENUM.ERROR_NO_RACK;
