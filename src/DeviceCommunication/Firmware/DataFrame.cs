@@ -80,7 +80,7 @@ namespace DeviceCommunication.Firmware
             buf[0] = STX;
             buf[1] = Basics.HighWordByte(this.TransactionNumberCurrent);
             buf[2] = Basics.LowWordByte(this.TransactionNumberCurrent);
-            buf[3] = 0; // Version
+            buf[3] = ProtocolVersion;
             buf[4] = (byte)confirmation;
             buf[5] = (byte)payLoad.Length;
             int ndx = 6;

@@ -229,7 +229,7 @@ namespace DeviceCommunication.Firmware
                                     _receiveStatus += 1;
                                 break;
                             case ReceiveStatus.RecordVersion:
-                                if (localBuffer[bufferIndex] != 0)
+                                if (localBuffer[bufferIndex] != DataFrame.ProtocolVersion)
                                 {
                                     _receiveStatus = ReceiveStatus.NotInRecord;
                                     this.SendReceiveConfirmation(DataFrame.CommunicationError.Version, "");
