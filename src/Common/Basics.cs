@@ -35,8 +35,8 @@ namespace Common
         /// <param name="lowByte">least significant part</param>
         public static void Word2Bytes(ushort word, out byte highByte, out byte lowByte)
         {
-            highByte = (byte)((word & (ushort)0xFF00) >> 8);
-            lowByte = (byte)(word & (ushort)0x00FF);
+            highByte = (byte)((word & 0xFF00) >> 8);
+            lowByte = (byte)(word & 0x00FF);
         }
         public static byte HighWordByte(ushort aUshort)
         {

@@ -97,9 +97,8 @@ namespace DumaThermAccess
                         errorList.Add(new ErrorInfo(payload[nextErrorCodeOffset], payload[nextErrorCodeOffset + 1]));
                         nextErrorCodeOffset += 2;
                     }
-                } catch (Exception e)
+                } catch (Exception)
                 {
-                    string s = e.ToString();
                 }
             }
 
@@ -208,9 +207,8 @@ namespace DumaThermAccess
                     payload[offset + 17] = 0;
                     payload[offset + 18] = 0;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string s = e.ToString();
                 }
             }
         }
@@ -273,9 +271,8 @@ namespace DumaThermAccess
                     PosMotorX = (short)Basics.Bytes2Word(payload[offset + 4], payload[offset + 5]);
                     PosMotorY = (short)Basics.Bytes2Word(payload[offset + 2], payload[offset + 3]);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string s = e.ToString();
                 }
             }
         }

@@ -40,9 +40,9 @@ namespace DeviceCommunication.Firmware
                 RegistryKey USBMainKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_04D8&PID_000A", false);
                 if (USBMainKey == null) return null;
                 rootKeyNames = USBMainKey.GetSubKeyNames();
-                foreach (string rootKeysNames in rootKeyNames)
+                foreach (string rootKeyName in rootKeyNames)
                 {
-                    RegistryKey USBDeviceKey = USBMainKey.OpenSubKey(rootKeysNames + @"\Device Parameters", false);
+                    RegistryKey USBDeviceKey = USBMainKey.OpenSubKey(rootKeyName + @"\Device Parameters", false);
                     // deviceStr is a constant here, so both checks against it always pass.
                     deviceStr = "USBSER";
                     if (string.IsNullOrEmpty(deviceStr) || USBDeviceKey == null) continue;
@@ -79,7 +79,7 @@ namespace DeviceCommunication.Firmware
                 }
                 USBMainKey.Close();
             }
-            catch (Exception exc)
+            catch (Exception)
             {
             }
             return returnValue;
